@@ -140,32 +140,32 @@ internal class ClockForm : Form {
     }
     public void Render(Graphics g, DateTimeOffset now) {
         g.SmoothingMode = SmoothingMode.AntiAlias; g.InterpolationMode = InterpolationMode.HighQualityBicubic;
-        Color bg = Color.FromArgb(43,31,24), gold = Color.FromArgb(210,172,93), brown = Color.FromArgb(64,47,31), mut = Color.FromArgb(119,93,61);
+        Color bg = Color.FromArgb(43,31,24), gold = Color.FromArgb(210,172,93), brown = Color.FromArgb(64,47,31), muted = Color.FromArgb(119,93,61);
         g.Clear(bg); using (Pen p = new Pen(gold, 1)) { g.DrawRectangle(p, 5,5,379,419); g.DrawLine(p, 20,44,370,44); }
         Txt(g, "✦  L'ora dei Caraibi", 21, gold, 20, 8, 335, 34, true); Txt(g, "×", 23, gold, 353, 8, 24, 30, false, true);
         // Automatic mode follows Caribbean time, not local time.
         bool daytime = scene == "day" || (scene == "auto" && Program.Day(now));
         g.DrawImage(daytime ? day : night, new Rectangle(10, 51, 370, 136));
         using (SolidBrush panel = new SolidBrush(Color.FromArgb(241,225,188))) g.FillRectangle(panel, 10, 187, 370, 232);
-        Txt(g, Program.T("DIARIO DI BORDO", "SHIP'S LOG"), 11, mut, 24, 198, 342, 20, true, true);
+        Txt(g, Program.T("DIARIO DI BORDO", "SHIP'S LOG"), 11, muted, 24, 198, 342, 20, true, true);
         using (Pen p = new Pen(Color.FromArgb(192,165,117))) { g.DrawLine(p, 195, 233, 195, 319); g.DrawLine(p, 26, 329, 364, 329); }
-        Txt(g, Program.T("A CASA TUA", "YOUR LOCAL TIME"), 11, mut, 22, 233, 169, 22, true, true);
-        Txt(g, Program.T("NEI CARAIBI", "IN THE CARIBBEAN"), 11, mut, 199, 233, 169, 22, true, true);
+        Txt(g, Program.T("A CASA TUA", "YOUR LOCAL TIME"), 11, muted, 22, 233, 169, 22, true, true);
+        Txt(g, Program.T("NEI CARAIBI", "IN THE CARIBBEAN"), 11, muted, 199, 233, 169, 22, true, true);
         // The smaller size lets HH:mm:ss fit the 169-unit column.
         string format = seconds ? "HH:mm:ss" : "HH:mm"; float size = seconds ? 29 : 38;
         DateTimeOffset local = now.ToLocalTime(), caribbean = Program.Caribbean(now);
         Txt(g, local.ToString(format), size, brown, 22, 255, 169, 48, true, true); Txt(g, caribbean.ToString(format), size, brown, 199, 255, 169, 48, true, true);
         CultureInfo culture = CultureInfo.GetCultureInfo(Program.Italian ? "it-IT" : "en-GB");
-        Txt(g, local.ToString("ddd d MMM", culture), 12, mut, 22, 300, 169, 22, false, true); Txt(g, caribbean.ToString("ddd d MMM", culture), 12, mut, 199, 300, 169, 22, false, true);
+        Txt(g, local.ToString("ddd d MMM", culture), 12, muted, 22, 300, 169, 22, false, true); Txt(g, caribbean.ToString("ddd d MMM", culture), 12, muted, 199, 300, 169, 22, false, true);
         double diff = (local.Offset - caribbean.Offset).TotalHours;
         // diff is the local offset minus −4. At UTC+1, diff is 5 and the text reads "−5". At
         // UTC+5:30 it shows 9.5, with the invariant culture keeping the dot.
         string between = diff == 0 ? Program.T("La stessa ora, un altro porto", "Same time, another harbour") : Program.T("Caraibi: ", "Caribbean: ") + (diff > 0 ? "−" : "+") + Math.Abs(diff).ToString("0.##", CultureInfo.InvariantCulture) + Program.T(" ore · UTC−4", " hours · UTC−4");
-        Txt(g, between, 12, mut, 22, 332, 346, 22, false, true);
+        Txt(g, between, 12, muted, 22, 332, 346, 22, false, true);
         // A filled dot appears only for a forced scene; in automatic mode both dots are hollow.
         Txt(g, (scene == "day" ? "● " : "○ ") + Program.T("Giorno","Day"), 14, brown, 28, 361, 145, 25, true, true);
         Txt(g, (scene == "night" ? "● " : "○ ") + Program.T("Notte","Night"), 14, brown, 176, 361, 145, 25, true, true);
         Txt(g, "⚙", 21, brown, 332, 360, 35, 26, false, true);
-        Txt(g, "ZENLETRA  ·  1999—2026", 10, mut, 22, 396, 346, 18, true, true);
+        Txt(g, "ZENLETRA  ·  1999—2026", 10, muted, 22, 396, 346, 18, true, true);
     }
 }
