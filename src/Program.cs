@@ -93,7 +93,7 @@ internal class ClockForm : Form {
         string[] keys = new string[]{"auto","day","night"}, labels = new string[]{Program.T("Automatica (ora dei Caraibi)", "Automatic (Caribbean time)"), Program.T("Giorno", "Day"), Program.T("Notte", "Night")};
         // The loop index is copied into key because every lambda would otherwise see i after the
         // loop, which is 3 by the time any click happens.
-        for (int i = 0; i < 3; i++) { string key = keys[i]; ToolStripMenuItem item = new ToolStripMenuItem(labels[i]) { Checked = scene == key }; item.Click += (s, e) => { scene = key; foreach (ToolStripMenuItem other in modes.DropDownItems) other.Checked = other == item; Save(); Invalidate(); }; modes.DropDownItems.Add(item); }
+        for (int i = 0; i < keys.Length; i++) { string key = keys[i]; ToolStripMenuItem item = new ToolStripMenuItem(labels[i]) { Checked = scene == key }; item.Click += (s, e) => { scene = key; foreach (ToolStripMenuItem other in modes.DropDownItems) other.Checked = other == item; Save(); Invalidate(); }; modes.DropDownItems.Add(item); }
         menu.Items.Add(modes); menu.Items.Add("ZenleTra", null, (s, e) => Website()); menu.Items.Add(new ToolStripSeparator()); menu.Items.Add(Program.T("Esci", "Exit"), null, (s, e) => { quit = true; Close(); });
         tray = new NotifyIcon { Icon = Icon, Text = "L'ora dei Caraibi · ZenleTra", ContextMenuStrip = menu, Visible = true };
         tray.MouseClick += (s, e) => { if (e.Button == MouseButtons.Left) Toggle(); };
