@@ -109,7 +109,7 @@ internal class ClockForm : Form {
     /// The window goes to the bottom-right of the working area under the cursor, with a 12-unit
     /// margin, clamped to the top-left edge if it is larger than that area.
     /// </summary>
-    void Position() { Rectangle a = Screen.FromPoint(Cursor.Position).WorkingArea; Location = new Point(Math.Max(a.Left, a.Right - Width - 12), Math.Max(a.Top, a.Bottom - Height - 12)); }
+    void Position() { Rectangle area = Screen.FromPoint(Cursor.Position).WorkingArea; Location = new Point(Math.Max(area.Left, area.Right - Width - 12), Math.Max(area.Top, area.Bottom - Height - 12)); }
     void Toggle() { if (Visible) Hide(); else { Position(); base.Show(); Activate(); } }
     /// <summary>
     /// The × button and Alt+F4 only hide the window. Only Exit sets quit, and other close reasons
